@@ -7,7 +7,7 @@ using Xunit;
 
 public sealed class FinderTests : IDisposable
 {
-    const string Header =
+    internal const string Header =
         "platform,server,account,currency,kind,id,closed_at,symbol,side,net,balance,equity,position_id,volume";
     const string Installed = "0123456789ABCDEF0123456789ABCDEF";
 
@@ -112,8 +112,8 @@ public sealed class FinderTests : IDisposable
     public void InstallCopiesTheFilesAndLeavesAnIdenticalCopy()
     {
         var assets = Path.Combine(root, "assets");
-        var common = Write("common", "assets", "MT4", "JournalCommon.mqh");
-        var indicator = Write("indicator", "assets", "MT4", "ElvoVelJournal.mq4");
+        Write("common", "assets", "MT4", "JournalCommon.mqh");
+        Write("indicator", "assets", "MT4", "ElvoVelJournal.mq4");
         var folder = Path.Combine(root, "terminals", Installed, "MQL4", "Indicators");
         Directory.CreateDirectory(folder);
 

@@ -44,7 +44,7 @@ public sealed class ProgramTests : IDisposable
         Directory.CreateDirectory(files);
         File.WriteAllText(
             export,
-            "platform,server,account,currency,kind,id,closed_at,symbol,side,net,balance,equity,position_id,volume\n" +
+            FinderTests.Header + "\n" +
             "MT5,Demo,123,USD,deal,1,2026-01-02,EURUSD,buy,1,100,100,1,0.1\n");
 
         Assert.Equal(
