@@ -166,16 +166,16 @@ sealed class Finder
                         // "MT5" or "cTrader".
                         if (fields[Array.IndexOf(header, "platform")] != tag) continue;
 
-                        var identity = fields[Array.IndexOf(header, "account")];
-                        var broker_ = fields[Array.IndexOf(header, "server")];
-                        var currency_ = fields[Array.IndexOf(header, "currency")];
+                        var rowAccount = fields[Array.IndexOf(header, "account")];
+                        var rowBroker = fields[Array.IndexOf(header, "server")];
+                        var rowCurrency = fields[Array.IndexOf(header, "currency")];
                         // The account in the first row must equal the number in the file name.
-                        if (identity != named.Groups[1].Value) continue;
+                        if (rowAccount != named.Groups[1].Value) continue;
                         // With an account given, server and currency must also match exactly
                         // (ordinal).
-                        if (account != null && (identity != account
-                            || broker != broker_
-                            || currency != currency_))
+                        if (account != null && (rowAccount != account
+                            || broker != rowBroker
+                            || currency != rowCurrency))
                         {
                             continue;
                         }
@@ -184,9 +184,9 @@ sealed class Finder
                         {
                             PathName = path,
                             Platform = tag,
-                            Account = identity,
-                            Broker = broker_,
-                            Currency = currency_,
+                            Account = rowAccount,
+                            Broker = rowBroker,
+                            Currency = rowCurrency,
                             Updated = File.GetLastWriteTimeUtc(path),
                         });
                     }
