@@ -34,8 +34,7 @@ internal static class Launcher
     {
         try
         {
-            Assembly asm = Assembly.GetExecutingAssembly();
-            using (Stream payload = asm.GetManifestResourceStream("payload"))
+            using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload"))
             using (SHA256 sha = SHA256.Create())
             {
                 // Folder name is the first 24 hex digits of the SHA-256, so an unchanged payload
