@@ -25,7 +25,7 @@ public sealed class FinderTests : IDisposable
         Directory.Delete(root, true);
     }
 
-    static string Row(string platform, string account, string server = "Demo", string currency = "USD")
+    internal static string Row(string platform, string account, string server = "Demo", string currency = "USD")
     {
         return platform + "," + server + "," + account + "," + currency + ",deal,1,2026-01-02,EURUSD,buy,1,100,100,1,0.1";
     }

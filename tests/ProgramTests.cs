@@ -44,8 +44,7 @@ public sealed class ProgramTests : IDisposable
         Directory.CreateDirectory(files);
         File.WriteAllText(
             export,
-            FinderTests.Header + "\n" +
-            "MT5,Demo,123,USD,deal,1,2026-01-02,EURUSD,buy,1,100,100,1,0.1\n");
+            FinderTests.Header + "\n" + FinderTests.Row("MT5", "123") + "\n");
 
         Assert.Equal(
             "MT5\t123\tDemo\tUSD\t" + File.GetLastWriteTimeUtc(export).ToString("u") + "\t" + export + Environment.NewLine,
